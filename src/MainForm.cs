@@ -173,7 +173,7 @@ namespace EGovViewer {
         protected override async void OnShown(EventArgs e) {
             base.OnShown(e);
             // 目次の幅は DPI 倍率に応じて決める（その場の DPI で設定する）。
-            _split.SplitterDistance = LogicalToDeviceUnits(300);
+            _split.SplitterDistance = (int)(300 * AutoScaleFactor.Width);
             await InitWebViewAsync();
         }
 
