@@ -20,12 +20,6 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             Controls.Add(_page);
             AllowDrop = true;
-            // Alt+← / Alt+→ move through the history, as in the browser.
-            _page.KeyDown += (s, e) =>
-            {
-                if (e.Alt && e.KeyCode == Keys.Left) { GoBack(); e.Handled = true; }
-                if (e.Alt && e.KeyCode == Keys.Right) { GoForward(); e.Handled = true; }
-            };
             // A dropped file is navigated to by its file:/// URL, as the browser does.
             DragEventHandler enter = (s, e) =>
                 e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
@@ -38,6 +32,14 @@ namespace Microsoft.Web.WebView2.WinForms
             DragDrop += drop;
             _page.DragEnter += enter;
             _page.DragDrop += drop;
+        }
+
+        // Alt+← / Alt+→ move through the history, as in the browser.
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == (Keys.Alt | Keys.Left)) { GoBack(); return true; }
+            if (keyData == (Keys.Alt | Keys.Right)) { GoForward(); return true; }
+            return base.ProcessCmdKey(ref msg, keyData);
         }
 
         public CoreWebView2 CoreWebView2 { get; private set; }
