@@ -78,7 +78,8 @@ namespace EGovViewer
             byte[] data = _pkg.Read(path);
             if (data == null) return null;
             string name = Path.GetFileName(path);
-            switch (EGovPackage.Extension(path))
+            string ext = EGovPackage.Extension(path);
+            switch (ext)
             {
                 case ".xml":
                     return RenderXml(path, data);
@@ -87,9 +88,9 @@ namespace EGovViewer
                 case ".tsv":
                     return Html(Page(name, Table(DecodeText(data), '\t')));
                 case ".txt":
-                    return Html(Page(name, "<pre>" + Esc(DecodeText(data)) + "</pre>"));
+                    return TextPage(path, data, "");
                 default:
-                    return new RenderResult(data, ContentTypeOf(EGovPackage.Extension(path)));
+                    return new RenderResult(data, ContentTypeOf(ext));
             }
         }
 
@@ -146,8 +147,11 @@ namespace EGovViewer
             }
             // スタイルシートがない（または失敗した）XML はソースのまま表示する。
             string note = error == null ? "" : "<p class=note>スタイルシートを適用できませんでした: " + Esc(error) + "</p>";
-            return Html(Page(Path.GetFileName(path), note + "<pre>" + Esc(DecodeText(data)) + "</pre>"));
+            return TextPage(path, data, note);
         }
+
+        static RenderResult TextPage(string path, byte[] data, string note) =>
+            Html(Page(Path.GetFileName(path), note + "<pre>" + Esc(DecodeText(data)) + "</pre>"));
 
         /// <summary>&lt;?xml-stylesheet type="text/xsl" href="…"?&gt; が指すパッケージ内の
         /// パス（XML のフォルダーからの相対）。なければ null。</summary>
