@@ -87,11 +87,11 @@ namespace EGovViewer {
                 new PaperSize { Name = "B4 横", Width = 10.12, Height = 14.33, Landscape = true },
             });
             _paper.SelectedIndex = 0;
-            // Matches the option with spaces removed and without case, so "a4横" selects "A4 横". An
-            // unknown value leaves A4 portrait selected.
+            // Matches with spaces removed from both names and without case, so "a4横" and "A4 横"
+            // select "A4 横". An unknown value leaves A4 portrait selected.
             if (!string.IsNullOrEmpty(opts.Paper)) {
                 PaperSize wanted = _paper.Items.OfType<PaperSize>()
-                    .FirstOrDefault(p => string.Equals(p.Name.Replace(" ", ""), opts.Paper, StringComparison.OrdinalIgnoreCase));
+                    .FirstOrDefault(p => string.Equals(p.Name.Replace(" ", ""), opts.Paper.Replace(" ", ""), StringComparison.OrdinalIgnoreCase));
                 if (wanted != null) _paper.SelectedItem = wanted;
             }
             _paper.AutoSize = false;

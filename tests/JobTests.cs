@@ -44,7 +44,7 @@ namespace EGovViewer.Tests
                 "doc/0001.xml", TestZip.Cover, "doc/style/cover.xsl", TestZip.CoverXsl);
             string outDir = Path.Combine(TestZip.TempDir(), "out");
 
-            Assert.Equal(0, RunExe(zip, "--pdf", "--out", outDir, "--paper", "a4横"));
+            Assert.Equal(0, RunExe(zip, "--pdf", "--out", outDir, "--paper", "a4 横"));
 
             Assert.Equal(new[] { "attach.pdf", "note (2).pdf", "note.pdf", "鑑_申請書(0001).pdf" },
                 Directory.GetFiles(outDir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
