@@ -46,7 +46,7 @@ namespace EGovViewer {
             _opts = opts;
             _pendingPath = opts.ZipPath;
 
-            Text = "eGovViewer";
+            Text = ProductInfo.ProductName;
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(96, 96);
@@ -155,7 +155,7 @@ namespace EGovViewer {
                 Environment.ExitCode = 1;
                 return;
             }
-            MessageBox.Show(this, text, "eGovViewer", MessageBoxButtons.OK, icon);
+            MessageBox.Show(this, text, ProductInfo.ProductName, MessageBoxButtons.OK, icon);
         }
 
         static ToolStripButton Button(string text, string tip, EventHandler onClick) {
@@ -198,7 +198,7 @@ namespace EGovViewer {
                 DialogResult r = MessageBox.Show(this,
                     "表示に必要な「Microsoft Edge WebView2 ランタイム」がインストールされていません。\n" +
                     "ダウンロードページを開きますか？",
-                    "eGovViewer", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                    ProductInfo.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
                 if (r == DialogResult.Yes) OpenExternal(RuntimeDownloadUrl);
                 Close();
                 return;
@@ -268,7 +268,7 @@ namespace EGovViewer {
         }
 
         void ShowWelcome() {
-            _web.CoreWebView2.NavigateToString(Renderer.Page("eGovViewer",
+            _web.CoreWebView2.NavigateToString(Renderer.Page(ProductInfo.ProductName,
                 "<p>e-Gov の電子公文書・電子通達で取得した <b>ZIP ファイル</b>をこのウィンドウに" +
                 "ドラッグ＆ドロップするか、［開く］から選択してください。</p>" +
                 "<p class=note>文書を表示したあと、［印刷］または［PDF 保存］で出力できます。</p>"));
@@ -438,12 +438,12 @@ namespace EGovViewer {
         // ---------------------------------------------------------------
 
         void UpdateTitle() {
-            if (_pkg == null) { Text = "eGovViewer"; return; }
+            if (_pkg == null) { Text = ProductInfo.ProductName; return; }
             string t = _webReady ? _web.CoreWebView2.DocumentTitle : null;
             // Titles starting with "http" are left out, since they are the page URL shown while a
             // document has no title of its own.
             Text = (string.IsNullOrWhiteSpace(t) || t.StartsWith("http") ? "" : t + " - ")
-                 + Path.GetFileName(_pkg.ZipPath) + " - eGovViewer";
+                 + Path.GetFileName(_pkg.ZipPath) + " - " + ProductInfo.ProductName;
         }
 
         void UpdateCommands() {
@@ -621,7 +621,7 @@ namespace EGovViewer {
         }
 
         void ShowAbout() {
-            Ui.AboutDialog.Show(this, "eGovViewer", "e-Gov の電子公文書・電子通達 ZIP を表示し、印刷・PDF 保存します。", typeof(MainForm).Assembly);
+            Ui.AboutDialog.Show(this, ProductInfo.ProductName, ProductInfo.Description, typeof(MainForm).Assembly);
         }
 
         // ---------------------------------------------------------------

@@ -46,7 +46,7 @@ namespace EGovViewer {
         }
 
         internal static void ShowError(Exception ex) {
-            MessageBox.Show(ex.Message, "eGovViewer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(ex.Message, ProductInfo.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
